@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 
 using DRAVEVIO.Robotics.Dcl;
-using DRAVEVIO.Robotics.Dcl.Controller;
 using DRAVEVIO.Robotics.Taf.Base;
 using DRAVEVIO.Robotics.Tps.Windows.Forms;
 using DRAVEVIO.Robotics.Tps.Resources;
@@ -268,7 +267,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls
 			}
 			catch(Exception ex)
 			{
-				ExceptionHandler.HandleException(this, "OnReflectorMessage", ex);
+				ExceptionHelp.HandleException(this, "OnReflectorMessage", ex);
 			}
 		}
 
