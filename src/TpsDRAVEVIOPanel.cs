@@ -208,6 +208,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls
 				rect.Width = rect.Width - 9;
 				rect.Height = rect.Height - 3;
 				gxOffScreen.DrawRectangle(myPen, rect );
+				myPen.Dispose();
 			}
 			catch(Exception ex)
 			{
@@ -445,6 +446,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls
 					// Unsubscribes the same handler and category that the constructor registered.
 					TafReflector.UnsubscribeCategory(null, new TafReflectorEventHandler(OnReflectorMessage), new string[] { "CONTROL_PANEL" });
 					_solidBrush.Dispose();
+					_imageAttribute.Dispose();
 					_lvLeftPanel.Dispose();
 					_lvRightPanel.Dispose();
 					_lvLockPanel.Dispose();
