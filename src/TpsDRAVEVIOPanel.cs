@@ -650,9 +650,9 @@ namespace DRAVEVIO.Robotics.Tps.Controls
 				{
 					// If no menu has been created yet, nothing is reloaded. The next form is built
 					// with the state stored in _state.
-					TpsDRAVEVIOMenu TpsDRAVEVIOMenu = _form as TpsDRAVEVIOMenu;
-					if (TpsDRAVEVIOMenu != null)
-						TpsDRAVEVIOMenu.SetSysFailState();
+					TpsDRAVEVIOMenu menu = _form as TpsDRAVEVIOMenu;
+					if (menu != null)
+						menu.SetSysFailState();
 				}
 			}
 			catch(GeneralException ex)
@@ -748,7 +748,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls
 
 			try
 			{	
-				bool _restricted = false;
+				bool restricted = false;
 				// Rights are checked only when the button is not already pressed, so a press that
 				// closes an open menu is never refused.
 				if ( !_pressed )
@@ -769,7 +769,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls
 								}
 								else
 								{
-									_restricted = true;
+									restricted = true;
 									break;
 								}
 							}
@@ -779,7 +779,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls
 
 				// Returning before base.OnMouseDown keeps the menu from opening. The user sees
 				// only the denial box.
-				if (_restricted)
+				if (restricted)
 				{
 					String UASInfo = String.Format("{0} {1},\n{2}", _tpsRM.GetString("VIEWUAS_TXT_USER"), _currentUser, _tpsRM.GetString("VIEWUAS_TXT_ABBMENUACCDENIEDMSG"));
 					GTPUMessageBox.Show(null, null, UASInfo, _tpsRM.GetString("VIEWUAS_TXT_ACCDENIED"), MessageBoxIcon.Hand, MessageBoxButtons.OK);
