@@ -592,7 +592,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls
 		}
 		#endregion
 
-		#region InitializeComponenet()
+		#region InitializeComponent()
 		private void InitializeComponent()
 		{
 			Size = new System.Drawing.Size(90,45);
@@ -665,7 +665,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls
 			}
 		}
 		
-		#region OnAppEvent()
+		#region Controller events
 		private void StateChange(object sender, StateTypeArgs data)
 		{
 			try
