@@ -721,9 +721,6 @@ namespace DRAVEVIO.Robotics.Tps.Controls
 		{
 			try
 			{
-				// The button image is drawn at a fixed 90x45, matching the size set in
-				// InitializeComponent.
-				Rectangle rect = new Rectangle(0, 0, 90, 45);	
 				Image image = _img;
 
 				_pressed = Pressed;
@@ -731,7 +728,7 @@ namespace DRAVEVIO.Robotics.Tps.Controls
 				{
 					image = _imgPressed;
 				}
-				e.Graphics.DrawImage(image, rect.X, rect.Y);
+				e.Graphics.DrawImage(image, 0, 0);
 	
 				base.OnPaint(e);
 			}
